@@ -12,6 +12,7 @@ namespace Briravo.Installer.Tests
         private readonly string bin = Path.GetDirectoryName(typeof(InstalacionTests).Assembly.Location);
         private readonly string servidor = Carpeta();
         private readonly string dir = Carpeta();
+        private string Url { get { return new Uri(servidor + "/").ToString(); } }
 
         private static string Carpeta()
         {
@@ -20,12 +21,12 @@ namespace Briravo.Installer.Tests
             return carpeta;
         }
 
-        private void Servir(string version, string datos, string extra)
+        private void Servir(string version, string datos, string add = "", string resto = "")
         {
             Directory.CreateDirectory(Path.Combine(servidor, "update"));
             File.WriteAllText(Path.Combine(servidor, "update", "app"),
                 "<manifest appname='App' appversion='" + version + "'><add><file name='Briravo.Shell.exe'/>" +
-                "<file name='datos.zip' action='unzip'/>" + extra + "</add></manifest>");
+                "<file name='datos.zip' action='unzip'/>" + add + "</add>" + resto + "</manifest>");
             string files = Path.Combine(servidor, "updatefile");
             Directory.CreateDirectory(files);
             File.Copy(Path.Combine(bin, InstallParams.INSTALLER_FILE_NAME), Path.Combine(files, InstallParams.INSTALLER_FILE_NAME), true);
@@ -47,11 +48,11 @@ namespace Briravo.Installer.Tests
         [Fact]
         public void PrimeraInstalacionEnCarpetaVacia()
         {
-            Servir("1.0", "uno", "");
+            Servir("1.0", "uno");
 
-            Instalar(new Uri(servidor + "/").ToString(), "app", dir);
+            Instalar(Url, "app", dir);
 
-            Assert.Equal(new[] { new Uri(servidor + "/").ToString(), "app", "1.0" }, File.ReadAllLines(Path.Combine(dir, InstallParams.VERSION_FILE)));
+            Assert.Equal(new[] { Url, "app", "1.0" }, File.ReadAllLines(Path.Combine(dir, InstallParams.VERSION_FILE)));
             Assert.Equal(File.ReadAllBytes(Path.Combine(bin, InstallParams.INSTALLER_FILE_NAME)), File.ReadAllBytes(Path.Combine(dir, InstallParams.INSTALLER_FILE_NAME)));
             Assert.True(File.Exists(Path.Combine(dir, InstallParams.SHELL_FILE_NAME)));
             Assert.Equal("uno", File.ReadAllText(Path.Combine(dir, "datos", "a.txt")));
@@ -88,12 +89,12 @@ namespace Briravo.Installer.Tests
         [Fact]
         public void ActualizaLaCarpetaInstaladaYArrancaElShell()
         {
-            Servir("1.0", "uno", "");
-            Instalar(new Uri(servidor + "/").ToString(), "app", dir);
+            Servir("1.0", "uno");
+            Instalar(Url, "app", dir);
             File.WriteAllText(Path.Combine(dir, "viejo.txt"), "");
-            Servir("2.0", "dos", "<file name='Briravo.Nuevo.exe'/></add><remove><file name='viejo.txt'/></remove>" +
+            Servir("2.0", "dos", "<file name='Briravo.Nuevo.exe'/>", "<remove><file name='viejo.txt'/></remove>" +
                 "<links><link name='Briravo.Shell.exe' linkname='Shell' desc='Shell'/>" +
-                "<link name='Briravo.Nuevo.exe' linkname='Nuevo' desc='Nuevo' iconindex='0'/></links><add>");
+                "<link name='Briravo.Nuevo.exe' linkname='Nuevo' desc='Nuevo' iconindex='0'/></links>");
             string home = Carpeta();
             Directory.CreateDirectory(Path.Combine(home, "Desktop"));
 
