@@ -65,6 +65,26 @@ namespace Briravo.Installer.Tests
             Assert.StartsWith("Uso: ", ex.Message);
         }
 
+        // Un nombre del manifest o del zip que sale de la carpeta (aquí una ruta absoluta) no escribe ni borra fuera de ella
+        [Theory]
+        [InlineData("<file name='fuera.zip' action='unzip'/>", "")]
+        [InlineData("<file name='Briravo.Nuevo.exe' rename='{0}'/>", "")]
+        [InlineData("", "<remove><file name='{0}'/></remove>")]
+        [InlineData("<file name='Briravo.Nuevo.exe'/>", "<links><link name='Briravo.Nuevo.exe' linkname='{0}' desc='x'/></links>")]
+        public void NoSaleDeLaCarpetaDeInstalacion(string add, string resto)
+        {
+            string fuera = Path.Combine(servidor, "fuera.txt");
+            Servir("1.0", "uno", string.Format(add, fuera), string.Format(resto, fuera));
+            File.WriteAllText(fuera, "x");
+            using (var zip = ZipFile.Open(Path.Combine(servidor, "updatefile", "fuera.zip"), ZipArchiveMode.Create))
+                zip.CreateEntry(fuera);
+
+            Assert.Throws<ApplicationException>(() => Instalar(Url, "app", dir));
+
+            Assert.Equal("x", File.ReadAllText(fuera));
+            Assert.False(File.Exists(fuera + ".lnk"));
+        }
+
         // Arranca el Briravo.Installer.exe instalado, como el usuario; necesita un DISPLAY (xvfb-run)
         private string Arrancar(string home)
         {

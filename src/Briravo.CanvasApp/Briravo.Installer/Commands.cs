@@ -169,7 +169,7 @@ namespace Briravo.Installer.Cmds
             // Borrar los ficheros que no son necesarios
             foreach (XmlNode n in InstallParams.Manifest.SelectNodes("//remove/file"))
             {
-                string fileToRemove = Path.Combine(InstallParams.InstallDir, n.Attributes["name"].Value);
+                string fileToRemove = RutaEnCarpeta(InstallParams.InstallDir, n.Attributes["name"].Value);
                 if (File.Exists(fileToRemove))
                 {
                     ReportProgress(0, "Eliminando " + fileToRemove);
@@ -218,8 +218,8 @@ namespace Briravo.Installer.Cmds
                     link.IconPath = Path.Combine(InstallParams.InstallDir, name);
                     link.IconIndex = int.Parse(n.Attributes["iconindex"].Value);
                 }
-                link.Save(Path.Combine(Environment.GetFolderPath(folder),
-                    n.Attributes["linkname"].Value) + ".lnk");
+                link.Save(RutaEnCarpeta(Environment.GetFolderPath(folder),
+                    n.Attributes["linkname"].Value + ".lnk"));
             }
         }
 
@@ -251,7 +251,7 @@ namespace Briravo.Installer.Cmds
 						var list = zip.ReadCentralDir();
 						foreach (ZipStorer.ZipFileEntry entry in list)
 						{
-                            string fullName = Path.Combine(InstallParams.InstallDir, entry.FilenameInZip);
+                            string fullName = RutaEnCarpeta(InstallParams.InstallDir, entry.FilenameInZip);
 							ReportProgress(j * 100 / list.Count, "Descomprimiendo " + fullName);
                             if (!File.Exists(fullName))
 										filesAdded.Add(fullName);
@@ -313,10 +313,10 @@ namespace Briravo.Installer.Cmds
         {
             FileDownload fd = new FileDownload();
             fd.TempFile = Path.GetTempFileName();
-            fd.Filename = Path.Combine(InstallParams.InstallDir, n.Attributes["name"].Value);
+            fd.Filename = RutaEnCarpeta(InstallParams.InstallDir, n.Attributes["name"].Value);
             if (n.Attributes["rename"] != null)
             {
-                fd.Filename = Path.Combine(InstallParams.InstallDir, n.Attributes["rename"].Value);
+                fd.Filename = RutaEnCarpeta(InstallParams.InstallDir, n.Attributes["rename"].Value);
             }
             if (n.Attributes["action"] != null)
             {
@@ -327,6 +327,16 @@ namespace Briravo.Installer.Cmds
                 fd.Action = ACTION_COPY;
             }
             return fd;
+        }
+
+        // Ruta de un nombre del manifest o del zip dentro de la carpeta; no admite uno que salga de ella
+        private static string RutaEnCarpeta(string carpeta, string nombre)
+        {
+            string raiz = Path.GetFullPath(Path.Combine(carpeta, ".")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string ruta = Path.GetFullPath(Path.Combine(raiz, nombre));
+            if (!ruta.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
+                throw new ApplicationException("El fichero " + nombre + " queda fuera de la carpeta " + raiz);
+            return ruta;
         }
     }
 }
