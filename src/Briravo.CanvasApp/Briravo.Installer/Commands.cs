@@ -234,7 +234,7 @@ namespace Briravo.Installer.Cmds
 			{
 				if (fd.Action == ACTION_COPY)
                 {
-                    string fp = Path.Combine(InstallParams.InstallDir, fd.Filename);
+                    string fp = RutaEnCarpeta(InstallParams.InstallDir, fd.Filename);
                     ReportProgress(i * 100 / files.Count, "Actualizando " + fp);
                     if (File.Exists(fp))
                         File.Delete(fp);
@@ -313,10 +313,10 @@ namespace Briravo.Installer.Cmds
         {
             FileDownload fd = new FileDownload();
             fd.TempFile = Path.GetTempFileName();
-            fd.Filename = RutaEnCarpeta(InstallParams.InstallDir, n.Attributes["name"].Value);
+            fd.Filename = Path.Combine(InstallParams.InstallDir, n.Attributes["name"].Value);
             if (n.Attributes["rename"] != null)
             {
-                fd.Filename = RutaEnCarpeta(InstallParams.InstallDir, n.Attributes["rename"].Value);
+                fd.Filename = Path.Combine(InstallParams.InstallDir, n.Attributes["rename"].Value);
             }
             if (n.Attributes["action"] != null)
             {
