@@ -19,7 +19,7 @@ namespace Briravo.Installer.Cmds
     {
         public override void Execute()
         {
-			using (var wc = new System.Net.WebClient())
+			using (var wc = new WebClient())
             {
                 wc.Encoding = Encoding.UTF8;
 
@@ -145,7 +145,7 @@ namespace Briravo.Installer.Cmds
         {
             List<FileDownload> files = new List<FileDownload>();
             FileDownload fd;
-            using (var wc = new System.Net.WebClient())
+            using (var wc = new WebClient())
             {
                 wc.Encoding = Encoding.UTF8;
 

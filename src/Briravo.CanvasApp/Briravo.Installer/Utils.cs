@@ -25,7 +25,7 @@ namespace Briravo.Installer
     }
     static class DownloadUtils
     {
-		public static void DownloadFile(CommandBase cmd, System.Net.WebClient wc, string downloadFile, string filePath)
+		public static void DownloadFile(CommandBase cmd, WebClient wc, string downloadFile, string filePath)
 		{
 			cmd.ReportProgress(0, "Descargando " + filePath);
 			byte[] buffer = new byte[1024 * 16];
@@ -51,7 +51,7 @@ namespace Briravo.Installer
 			}
 		}
 
-        private static int GetResponseLength(System.Net.WebClient wc)
+        private static int GetResponseLength(WebClient wc)
         {
             try
             {
